@@ -1,0 +1,6 @@
+namespace Intel.DAL.Services.CommandsLibrary.Common
+{
+    public interface ICmdLibControl
+    {
+    }
+}

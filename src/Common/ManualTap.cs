@@ -1,0 +1,8 @@
+namespace Intel.DAL.Services.CommandsLibrary.Common
+{
+    public class ManualTap
+    {
+        public string Name;
+        public uint IrLength;
+    }
+}
