@@ -1,5 +1,6 @@
 using System;
 using Intel.DAL.Services.CommandsLibrary;
+using Intel.DAL.Services.CommandsLibrary.Common;
 using Intel.DAL.Services.TargetTopology;
 
 namespace Example
@@ -9,8 +10,12 @@ namespace Example
         public static void Main()
         {
             ServiceCommandsLibrary library = new ServiceCommandsLibrary(new Target());
-            foreach (LNode device in library.Target.Devices)
-                Console.WriteLine(device.Name + ": 0x" + device.Idcode.ToString("X8"));
+            LNodeThread thread = library.Target.Threads[0];
+            IGeneralCommands general = library.GetGeneralCommands();
+            Console.WriteLine(general.Tapresetidcodes());
+            general.Mem(thread, new Address(0x100), 4, 0xDEADBEEF);
+            Console.WriteLine(general.Memdump(thread, new Address(0x100), 8, 1));
+            Console.WriteLine(general.Status());
         }
     }
 }
