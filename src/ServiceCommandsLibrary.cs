@@ -18,6 +18,9 @@ namespace Intel.DAL.Services.CommandsLibrary
 
         public IGeneralCommands GetGeneralCommands() => this;
         public IHooksCommands GetHooksCommands() => this;
+        public IExecutionCommands GetExecutionCommands() => this;
+        public ICacheCommands GetCacheCommands() => this;
+        public IAsmDasmCommands GetAsmDasmCommands() => this;
 
         static string Lines<T>(IEnumerable<T> lines) => string.Join(Environment.NewLine, lines);
 

@@ -16,6 +16,7 @@ namespace Tests
         LNode Pch => library.Target.Devices[0];
         PNodeDebugPort Port => library.Target.DebugPorts[0];
         IGeneralCommands General => library.GetGeneralCommands();
+        IExecutionCommands Execution => library.GetExecutionCommands();
 
         public void Dispose() => File.Delete(file);
 
@@ -110,6 +111,56 @@ namespace Tests
             Assert.Throws<ArgumentException>(() => General.Reset("hot"));
             Thread.Halted = false;
             Assert.False(General.Wait(0u));
+        }
+
+        [Fact]
+        public void RunControl()
+        {
+            library.GetAsmDasmCommands().Asm(Thread, new(0), new[] { "nop", "call 9", "call 9", "ret", "nop", "ret" });
+            Execution.Brnew(Thread, "b", new(1), "sw", null, null);
+            Execution.Go(Thread, new(0), null);
+            Assert.Equal(1UL, Thread.Registers["rip"].ToUInt64());
+            foreach (StepType kind in new[] { StepType.Branch, StepType.Over, StepType.Into, StepType.Out })
+                Execution.Step(Thread, kind, 1);
+            Assert.Equal(14UL, Thread.Registers["rip"].ToUInt64());
+        }
+
+        [Fact]
+        public void Breakpoints()
+        {
+            Execution.Brnew(new(5), "exe", null, false);
+            Assert.Equal("#1 bp1 all 0x5 exe dr0 disabled", Execution.Brget());
+            Execution.Brenable(Thread);
+            Assert.Equal(1UL, Thread.Registers["dr7"].ToUInt64());
+        }
+
+        [Fact]
+        public void Cache()
+        {
+            Thread.Write(5, new byte[] { 7 });
+            library.GetCacheCommands().Wbinvd(Thread);
+            Assert.Equal(7, library.Target.Memory[5]);
+            Assert.Empty(library.Target.Cache);
+        }
+
+        [Fact]
+        public void AsmAndDasm()
+        {
+            IAsmDasmCommands asmDasm = library.GetAsmDasmCommands();
+            asmDasm.Asm(Thread, new(0), new[] { "push rbx", "mov eax, 0x10" });
+            Assert.Equal("0x0000000000000001: B810000000 mov eax,10h", asmDasm.Dasm(Thread, new(1)));
+        }
+
+        [Fact]
+        public void ExecutionRules()
+        {
+            Execution.Brnew(Thread, "sw", new(3), "sw", null, null);
+            Execution.Brremove("sw");
+            Assert.Equal(0, Thread.Read(3, 1)[0]);
+            Assert.Contains("pop 1", Assert.Throws<ArgumentException>(() => library.GetAsmDasmCommands().Asm(Thread, new(0), new[] { "pop 1" })).Message);
+            for (uint i = 0; i < 4; i++)
+                Execution.Brnew(new(i), "exe", null, null);
+            Assert.Throws<InvalidOperationException>(() => Execution.Brnew(new(9), "exe", null, null));
         }
     }
 }
