@@ -21,6 +21,8 @@ namespace Intel.DAL.Services.CommandsLibrary
         public IExecutionCommands GetExecutionCommands() => this;
         public ICacheCommands GetCacheCommands() => this;
         public IAsmDasmCommands GetAsmDasmCommands() => this;
+        public ISourceDebugCommands GetSourceDebugCommands() => this;
+        public ISessionCommands GetSessionCommands() => this;
 
         static string Lines<T>(IEnumerable<T> lines) => string.Join(Environment.NewLine, lines);
 

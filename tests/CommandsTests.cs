@@ -18,7 +18,11 @@ namespace Tests
         IGeneralCommands General => library.GetGeneralCommands();
         IExecutionCommands Execution => library.GetExecutionCommands();
 
-        public void Dispose() => File.Delete(file);
+        public void Dispose()
+        {
+            File.Delete(file);
+            File.Delete(Path.ChangeExtension(file, "map"));
+        }
 
         [Fact]
         public void BitFields()
@@ -161,6 +165,32 @@ namespace Tests
             for (uint i = 0; i < 4; i++)
                 Execution.Brnew(new(i), "exe", null, null);
             Assert.Throws<InvalidOperationException>(() => Execution.Brnew(new(9), "exe", null, null));
+        }
+
+        [Fact]
+        public void Eval() => Assert.Equal("10000", library.GetSessionCommands().Eval(Thread, "rip + 0x10", "Int64", "X"));
+
+        [Fact]
+        public void LoadAndCalls()
+        {
+            // Loaded at rip (0xFFF0) the image is a frame: next rbp 0, return address 0xFFF2.
+            File.WriteAllBytes(file, new byte[] { 0, 0, 0, 0, 0, 0, 0, 0, 0xF2, 0xFF });
+            File.WriteAllText(Path.ChangeExtension(file, "map"), "0 main");
+            library.GetSourceDebugCommands().Load(Thread, file, "0xFFF0", "app", null);
+            Thread.Registers["rbp"] = Thread.Registers["rip"];
+            Assert.EndsWith("#1 0xFFF2 app!main+0x2", library.GetSourceDebugCommands().Calls(Thread, true, null));
+        }
+
+        [Fact]
+        public void SymbolRules()
+        {
+            ISourceDebugCommands sourceDebug = library.GetSourceDebugCommands();
+            File.WriteAllText(Path.ChangeExtension(file, "map"), "0 main");
+            sourceDebug.Load(Thread, file, "0", true, null);
+            Assert.Throws<ArgumentException>(() => library.GetSessionCommands().Eval(Thread, "main"));
+            sourceDebug.Load(Thread, file, "0");
+            sourceDebug.Unloadsymbols(Thread);
+            Assert.Throws<ArgumentException>(() => library.GetSessionCommands().Eval(Thread, "main"));
         }
     }
 }
