@@ -23,6 +23,12 @@ namespace Intel.DAL.Services.CommandsLibrary
         public IAsmDasmCommands GetAsmDasmCommands() => this;
         public ISourceDebugCommands GetSourceDebugCommands() => this;
         public ISessionCommands GetSessionCommands() => this;
+        public IConfigureCommands GetConfigureCommands() => this;
+        public IDebugPortCommands GetDebugPortCommands() => this;
+        public ICrbCommands GetCrbCommands() => this;
+        public IGdxcCommands GetGdxcCommands() => this;
+        public IPerfDiagCommands GetPerfDiagCommands() => this;
+        public ITraceCommands GetTraceCommands() => this;
 
         static string Lines<T>(IEnumerable<T> lines) => string.Join(Environment.NewLine, lines);
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using Intel.DAL.Common.BinaryUtilities;
 using Intel.DAL.Services.CommandsLibrary;
@@ -191,6 +192,48 @@ namespace Tests
             sourceDebug.Load(Thread, file, "0");
             sourceDebug.Unloadsymbols(Thread);
             Assert.Throws<ArgumentException>(() => library.GetSessionCommands().Eval(Thread, "main"));
+        }
+
+        [Fact]
+        public void Configuration()
+        {
+            IConfigureCommands configure = library.GetConfigureCommands();
+            configure.Autoconfig(Port, "0x12");
+            Assert.Equal("0x00000012", configure.Autoconfig(Port));
+            Assert.True(configure.DefineJtagChainContents(Pch.Chain, new() { new() { IrLength = 24 } }, 0));
+            Assert.False(configure.DefineJtagChainContents(Pch.Chain, new() { new() { IrLength = 8 } }, 0));
+        }
+
+        [Fact]
+        public void DebugPort()
+        {
+            IDebugPortCommands debugPort = library.GetDebugPortCommands();
+            debugPort.Drive_obs(PinOperation.Assert, Port, OBSPins.A0 | OBSPins.B1);
+            debugPort.Drive_obs(PinOperation.Deassert, Port, OBSPins.A0);
+            Assert.Equal(8UL, debugPort.GetLastPModeValue(Port).ToUInt64());
+        }
+
+        [Fact]
+        public void RegisterBusAndGdxc()
+        {
+            library.GetGdxcCommands().Gdxcenable(Pch, 5);
+            Assert.Equal(5UL, library.GetCrbCommands().ReadRegBus(Pch, "Gdxc", new(), new()).ToUInt64());
+        }
+
+        [Fact]
+        public void PerfReport()
+        {
+            PerfResult[] results = library.GetPerfDiagCommands().PerfReport(1);
+            Assert.Equal(0, double.Parse(results[0].Result, CultureInfo.InvariantCulture) + double.Parse(results[1].Result, CultureInfo.InvariantCulture), 6);
+            Assert.StartsWith("PuCrb                 : ", results[1].__repr__());
+        }
+
+        [Fact]
+        public void Calibration()
+        {
+            Assert.True(library.GetTraceCommands().Calibrate(Pch, "PTI"));
+            library.GetDebugPortCommands().TransportDisable(Port);
+            Assert.False(library.GetTraceCommands().Calibrate(Pch, "PTI"));
         }
     }
 }
