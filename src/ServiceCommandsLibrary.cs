@@ -29,6 +29,8 @@ namespace Intel.DAL.Services.CommandsLibrary
         public IGdxcCommands GetGdxcCommands() => this;
         public IPerfDiagCommands GetPerfDiagCommands() => this;
         public ITraceCommands GetTraceCommands() => this;
+        public IVmcsCommands GetVmcsCommands() => this;
+        public ISECommands GetSECommands() => this;
 
         static string Lines<T>(IEnumerable<T> lines) => string.Join(Environment.NewLine, lines);
 

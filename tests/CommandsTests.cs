@@ -18,6 +18,7 @@ namespace Tests
         PNodeDebugPort Port => library.Target.DebugPorts[0];
         IGeneralCommands General => library.GetGeneralCommands();
         IExecutionCommands Execution => library.GetExecutionCommands();
+        IVmcsCommands Vmcs => library.GetVmcsCommands();
 
         public void Dispose()
         {
@@ -234,6 +235,34 @@ namespace Tests
             Assert.True(library.GetTraceCommands().Calibrate(Pch, "PTI"));
             library.GetDebugPortCommands().TransportDisable(Port);
             Assert.False(library.GetTraceCommands().Calibrate(Pch, "PTI"));
+        }
+
+        [Fact]
+        public void VmcsFields()
+        {
+            uint[] fields = { 0, 0x4000, 0x2000 };
+            Vmcs.Vmcsptr(Thread, "vmcsptr", 0);
+            Vmcs.Vmcswrite(Thread, fields, new BitData[] { new(64, ~0UL), new(64, 2), new(64, 3) }, out _);
+            Vmcs.Vmcsread(Thread, fields, out BitData[] data, out _);
+            Assert.Equal("0xFFFF 0x00000002 0x0000000000000003", string.Join(" ", data));
+        }
+
+        [Fact]
+        public void EnclaveStructures()
+        {
+            ISECommands enclave = library.GetSECommands();
+            Thread.Write(8, new byte[] { 2 });
+            enclave.set_debugoptin(Thread, new(0));
+            Assert.Equal(3UL, enclave.get_TCS(Thread, new(0))["FLAGS"].ToUInt64());
+        }
+
+        [Fact]
+        public void VmcsErrors()
+        {
+            Vmcs.Vmcsread(Thread, 0, out _, out BitData error);
+            Vmcs.Vmcsptr(Thread, "vmcsptr", 0);
+            Vmcs.Vmcswrite(Thread, new uint[] { 0x1000, 0x4400 }, new BitData[] { new(32, 1), new(32, 1) }, out BitData[] errors);
+            Assert.Equal("0x00000001 0x0000000C 0x0000000D", string.Join(" ", error, errors[0], errors[1]));
         }
     }
 }
