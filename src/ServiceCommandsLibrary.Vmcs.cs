@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Numerics;
 using Intel.DAL.Common.BinaryUtilities;
 using Intel.DAL.Common.IState;
 using Intel.DAL.Services.CommandsLibrary.Common;
@@ -69,7 +68,7 @@ namespace Intel.DAL.Services.CommandsLibrary
         static BitData MemoryBits(LNodeThread thread, ulong address, uint offset, uint size, BitData value)
         {
             int count = (int)(offset % 8 + size + 7) / 8;
-            BitData bytes = new BitData(8 * (uint)count, new BigInteger(thread.Read(address + offset / 8, count), true));
+            BitData bytes = FromBytes(thread.Read(address + offset / 8, count));
             if (value != null)
             {
                 bytes.Deposit(offset % 8, size, value.Value);
