@@ -41,7 +41,7 @@ namespace Intel.DAL.Services.CommandsLibrary
         /// </summary>
         /// <param name="thread">Thread node</param>
         /// <param name="encoding">Encodings for each supported VMCS field</param>
-        /// <param name="data">Value read if readError is 0.</param>
+        /// <param name="data">Value read if error is 0.</param>
         /// <param name="error">The return value is 0 if successful, nonzero otherwise</param>
         void Vmcsread(LNodeThread thread, uint encoding, out BitData data,
                             out BitData error);
@@ -51,7 +51,7 @@ namespace Intel.DAL.Services.CommandsLibrary
         /// </summary>
         /// <param name="thread">Thread node</param>
         /// <param name="encoding">Encodings for each supported VMCS field</param>
-        /// <param name="data">Value read if readError is 0.</param>
+        /// <param name="data">Value read if error is 0.</param>
         /// <param name="error">The return value is 0 if successful, nonzero otherwise</param>
         void Vmcsread(LNodeThread thread, uint[] encoding, out BitData[] data,
                             out BitData[] error);
