@@ -22,14 +22,14 @@ namespace Intel.DAL.Services.CommandsLibrary
         BitData Vmcsinfo(LNodeThread thread, string infoKind);
 
         /// <summary>
-        /// Gets # the address of the VMCS for a thread
+        /// Gets the address of the VMCS for a thread
         /// </summary>
         /// <param name="thread">Thread node</param>
         /// <param name="ptrKind">Supported kinds are: “vmcsptr” or “vmptrldptr”</param>
         BitData Vmcsptr(LNodeThread thread, string ptrKind);
 
         /// <summary>
-        /// Sets # the address of the VMCS for a thread
+        /// Sets the address of the VMCS for a thread
         /// </summary>
         /// <param name="thread">Thread node</param>
         /// <param name="ptrKind">Supported kinds are: “vmcsptr” or “vmptrldptr”</param>
